@@ -65,9 +65,9 @@ namespace MapleHuntMultiView
             if (FitSide)
             {
                 Ratio = MainRatio + side;
-                // The side panel is fitted to the full client height but the main area loses the
-                // toolbar height, so the side width is reduced by side×toolbar.
-                WidthOffset = -side * Math.Max(0, toolbarHeight);
+                // The ratio applies to the main area's height (the client less the toolbar), but
+                // the side panel is fitted to the full client height, so it adds side×toolbar.
+                WidthOffset = side * Math.Max(0, toolbarHeight);
             }
             else if (sideEnabled)
             {
