@@ -176,18 +176,32 @@ namespace MapleHuntMultiView
         private void PickAnalysisRegion(int index)
         {
             SlotState s = Slots[index];
-            Rectangle tile = Tiles[index], screen = RectangleToScreen(tile);
+            Rectangle tile = Tiles[index];
             Rectangle current = Geometry.AnalysisRegion(Renders[index], Sources[index], ClientSizeOf(s.Window), s.ManualRegion);
             current.Offset(-tile.X, -tile.Y);
-            using (var shot = new Bitmap(screen.Width, screen.Height))
+            using (Bitmap shot = Screenshot(tile))
             {
-                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
                 using (var picker = new RegionPickerForm(shot, current))
                 {
                     if (picker.ShowDialog(this) != DialogResult.OK) return;
                     SetManualRegion(index, picker.UseAutomatic ? Rectangle.Empty : picker.SelectedRegion);
                 }
             }
+        }
+
+        /// <summary>
+        /// A picture of part of the window, taken once the menu that asked for it has closed and the
+        /// thumbnails have been drawn again.
+        /// </summary>
+        private Bitmap Screenshot(Rectangle client)
+        {
+            _contextMenu.Close();
+            Refresh();
+            System.Threading.Thread.Sleep(300);
+            Rectangle screen = RectangleToScreen(client);
+            var shot = new Bitmap(Math.Max(1, screen.Width), Math.Max(1, screen.Height));
+            using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
+            return shot;
         }
 
         /// <summary>

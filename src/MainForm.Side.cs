@@ -128,10 +128,8 @@ namespace MapleHuntMultiView
 
         private void CropSide()
         {
-            Rectangle screen = RectangleToScreen(SideRender);
-            using (var shot = new Bitmap(screen.Width, screen.Height))
+            using (Bitmap shot = Screenshot(SideRender))
             {
-                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
                 using (var picker = new RegionPickerForm(shot, new Rectangle(Point.Empty, shot.Size), true))
                 {
                     if (picker.ShowDialog(this) != DialogResult.OK) return;

@@ -40,6 +40,7 @@ namespace MapleHuntMultiView
             AppTheme.StyleForm(this);
             _toolbar.Dock = DockStyle.None;
             _toolbar.AutoSize = false;
+            _toolbar.RenderMode = ToolStripRenderMode.System;
             _toolbar.BackColor = AppTheme.Surface2;
             _toolbar.ForeColor = AppTheme.Text;
             _toolbar.Padding = new Padding(4, 2, 0, 2);
@@ -86,7 +87,7 @@ namespace MapleHuntMultiView
         /// </summary>
         internal static ToolStripMenuItem SubMenu(string text, Action<ToolStripItemCollection> fill)
         {
-            var menu = new ToolStripMenuItem(text) { ForeColor = AppTheme.Text };
+            var menu = new ToolStripMenuItem(text) { ForeColor = AppTheme.Text, BackColor = AppTheme.Surface2 };
             menu.DropDownItems.Add("-");
             menu.DropDown.BackColor = AppTheme.Surface2;
             menu.DropDownOpening += delegate { menu.DropDownItems.Clear(); fill(menu.DropDownItems); };
