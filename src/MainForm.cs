@@ -54,9 +54,9 @@ namespace MapleHuntMultiView
             close.Alignment = minimize.Alignment = ToolStripItemAlignment.Right;
             _toolbar.Items.Add(close);
             _toolbar.Items.Add(minimize);
-            _toolbar.MouseDown += delegate(object s, MouseEventArgs e) { if (_toolbar.GetItemAt(e.Location) == null) PointerDown(e.Button, PointToClient(MousePosition)); };
-            _toolbar.MouseMove += delegate { PointerMove(PointToClient(MousePosition)); };
-            _toolbar.MouseUp += delegate(object s, MouseEventArgs e) { PointerUp(e.Button, PointToClient(MousePosition)); };
+            _toolbar.MouseDown += delegate(object s, MouseEventArgs e) { if (_toolbar.GetItemAt(e.Location) == null) PointerDown(e.Button, e.Location + (Size)_toolbar.Location); };
+            _toolbar.MouseMove += delegate(object s, MouseEventArgs e) { PointerMove(e.Location + (Size)_toolbar.Location); };
+            _toolbar.MouseUp += delegate(object s, MouseEventArgs e) { PointerUp(e.Button, e.Location + (Size)_toolbar.Location); };
             Controls.Add(_toolbar);
             _reconnectTimer.Tick += delegate { ReconnectTick(); };
             _reconnectTimer.Start();
@@ -203,7 +203,7 @@ namespace MapleHuntMultiView
         internal void PointerDown(MouseButtons button, Point p)
         {
             if (button != MouseButtons.Left) return;
-            _dragStart = MousePosition;
+            _dragStart = PointToScreen(p);
             _dragBounds = Bounds;
             if (TabRect.Contains(p)) { Settings.SideEnabledMode = (int)SideMode.Enabled; RefreshLayout(); return; }
             if (Settings.Locked) return;
@@ -215,9 +215,10 @@ namespace MapleHuntMultiView
 
         internal void PointerMove(Point p)
         {
-            if (_dragEdge != 0) ResizeFromEdge(_dragEdge, new Point(MousePosition.X - _dragStart.X, MousePosition.Y - _dragStart.Y));
+            Point screen = MousePosition;
+            if (_dragEdge != 0) ResizeFromEdge(_dragEdge, new Point(screen.X - _dragStart.X, screen.Y - _dragStart.Y));
             else if (_dragDivider >= 0) MoveDivider(_dragDivider, p);
-            else if (_dragMove) Location = new Point(_dragBounds.X + MousePosition.X - _dragStart.X, _dragBounds.Y + MousePosition.Y - _dragStart.Y);
+            else if (_dragMove) Location = new Point(_dragBounds.X + screen.X - _dragStart.X, _dragBounds.Y + screen.Y - _dragStart.Y);
             else
             {
                 int edge = Settings.Locked ? 0 : EdgeAt(p), divider = Settings.Locked ? -1 : DividerAt(p);
