@@ -43,7 +43,7 @@ namespace MapleHuntMultiView
             _toolbar.RenderMode = ToolStripRenderMode.System;
             _toolbar.BackColor = AppTheme.Surface2;
             _toolbar.ForeColor = AppTheme.Text;
-            _toolbar.Padding = new Padding(4, 2, 0, 2);
+            _toolbar.Padding = new Padding(EdgeGrip + 2, 2, EdgeGrip, 2);
             _toolbar.Items.Add(SubMenu("레이아웃", LayoutItems));
             _toolbar.Items.Add(SubMenu("화면 비율", AspectItems));
             _toolbar.Items.Add(SubMenu("사이드", SideItems));
@@ -54,7 +54,7 @@ namespace MapleHuntMultiView
             close.Alignment = minimize.Alignment = ToolStripItemAlignment.Right;
             _toolbar.Items.Add(close);
             _toolbar.Items.Add(minimize);
-            _toolbar.MouseDown += delegate(object s, MouseEventArgs e) { if (_toolbar.GetItemAt(e.Location) == null) PointerDown(e.Button, e.Location + (Size)_toolbar.Location); };
+            _toolbar.MouseDown += delegate(object s, MouseEventArgs e) { if (_toolbar.GetItemAt(e.Location) == null || EdgeAt(e.Location + (Size)_toolbar.Location) != 0) PointerDown(e.Button, e.Location + (Size)_toolbar.Location); };
             _toolbar.MouseMove += delegate(object s, MouseEventArgs e) { PointerMove(e.Location + (Size)_toolbar.Location); };
             _toolbar.MouseUp += delegate(object s, MouseEventArgs e) { PointerUp(e.Button, e.Location + (Size)_toolbar.Location); };
             Controls.Add(_toolbar);
@@ -202,13 +202,14 @@ namespace MapleHuntMultiView
 
         internal void PointerDown(MouseButtons button, Point p)
         {
+            if (!Focused) Focus();
             if (button != MouseButtons.Left) return;
             _dragStart = PointToScreen(p);
             _dragBounds = Bounds;
+            _dragEdge = Settings.Locked ? 0 : EdgeAt(p);
+            if (_dragEdge != 0) return;
             if (TabRect.Contains(p)) { Settings.SideEnabledMode = (int)SideMode.Enabled; RefreshLayout(); return; }
             if (Settings.Locked) return;
-            _dragEdge = EdgeAt(p);
-            if (_dragEdge != 0) return;
             _dragDivider = DividerAt(p);
             _dragMove = _dragDivider < 0 && ToolbarRect.Contains(p);
         }
