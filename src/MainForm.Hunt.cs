@@ -196,8 +196,7 @@ namespace MapleHuntMultiView
         private Bitmap Screenshot(Rectangle client)
         {
             _contextMenu.Close();
-            Refresh();
-            System.Threading.Thread.Sleep(300);
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.ElapsedMilliseconds < 400; System.Threading.Thread.Sleep(20)) Application.DoEvents();
             Rectangle screen = RectangleToScreen(client);
             var shot = new Bitmap(Math.Max(1, screen.Width), Math.Max(1, screen.Height));
             using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
