@@ -104,10 +104,19 @@ namespace MapleHuntMultiView
         /// </summary>
         private static Bitmap CaptureRegion(Rectangle render, Rectangle source, Size full, RegionSpec manual)
         {
-            Rectangle region = Geometry.AnalysisRegion(render, source, full, manual);
+            Rectangle region = Rectangle.Intersect(Geometry.AnalysisRegion(render, source, full, manual), SystemInformation.VirtualScreen);
             if (region.Width < 4 || region.Height < 4) return null;
             var shot = new Bitmap(region.Width, region.Height);
-            using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(region.Location, Point.Empty, region.Size);
+            try
+            {
+                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(region.Location, Point.Empty, region.Size);
+            }
+            catch (Exception)
+            {
+                // The screen cannot be read (it is locked, say): the slot shows NO FRAME.
+                shot.Dispose();
+                return null;
+            }
             float correction = Geometry.AnalysisYCorrection(render, source);
             int height = Math.Max(4, (int)Math.Round(region.Height * correction));
             if (height == region.Height) return shot;
