@@ -138,7 +138,8 @@ namespace MapleHuntMultiView
         {
             AnalysisResult result = HuntEngine.AnalyzeSlotFrame(frame, s, playerScale, runeScale, now);
             if (result.RuneArrived) AlertSounds.PlayRune();
-            if (!s.AnalysisEnabled || !s.HuntEnabled || s.TimerAlertMode == 2 || s.Hunt.TimerAlerted || s.Hunt.IdleElapsed.TotalSeconds < IdleAlertSeconds) return false;
+            // HuntEngine stops the timer while analysis or the hunt timer is off, so idle time is then zero.
+            if (s.TimerAlertMode == 2 || s.Hunt.TimerAlerted || s.Hunt.IdleElapsed.TotalSeconds < IdleAlertSeconds) return false;
             s.Hunt.TimerAlerted = true;
             if (s.TimerAlertMode == 0) AlertSounds.PlayTimer();
             return true;

@@ -51,12 +51,12 @@ namespace MapleHuntMultiView
             p.SideWebtoonProfile = Settings.SideWebtoonProfile.Copy();
             p.Slots = Slots.Select(s => new PresetSlot
             {
-                Match = s.Match == null ? null : WindowMatch.FromWindow(new WindowInfo { Title = s.Match.Title, ClassName = s.Match.ClassName, ProcessName = s.Match.ProcessName }, s.Match.Ordinal),
+                Match = s.Match,
                 HasCrop = s.Crop.HasValue,
                 CropX = s.Crop.GetValueOrDefault().X, CropY = s.Crop.GetValueOrDefault().Y, CropWidth = s.Crop.GetValueOrDefault().Width, CropHeight = s.Crop.GetValueOrDefault().Height,
                 HuntEnabled = s.HuntEnabled, MovementSensitivityMode = s.MovementSensitivity, RuneAlertEnabled = s.RuneAlertEnabled,
                 TimerVisible = s.TimerVisible, TimerPosition = s.TimerPosition, TimerAlertMode = s.TimerAlertMode,
-                ManualAnalysisRegion = s.ManualRegion == null ? null : new RegionSpec { X = s.ManualRegion.X, Y = s.ManualRegion.Y, Width = s.ManualRegion.Width, Height = s.ManualRegion.Height },
+                ManualAnalysisRegion = s.ManualRegion,
                 ManualRegionSpace = s.ManualRegionSpace,
             }).ToList();
             return p;

@@ -173,9 +173,8 @@ namespace MapleHuntMultiView
             if (disposing)
             {
                 _reconnectTimer.Stop();
-                foreach (SlotState s in Slots) s.Window = null;
-                Settings.SideEnabledMode = (int)SideMode.Collapsed;
-                UpdateThumbnails();
+                for (int i = 0; i < 4; i++) SetThumbnail(ref Slots[i].Thumbnail, i, IntPtr.Zero, Rectangle.Empty, Rectangle.Empty);
+                SetThumbnail(ref _sideThumbnail, 4, IntPtr.Zero, Rectangle.Empty, Rectangle.Empty);
                 CloseHunt();
                 CloseOptions();
             }
