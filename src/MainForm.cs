@@ -203,6 +203,8 @@ namespace MapleHuntMultiView
         {
             if (!Focused) Focus();
             if (button != MouseButtons.Left) return;
+            _zoom.Cancel();
+            _zoomTimer.Stop();
             _dragStart = PointToScreen(p);
             _dragBounds = Bounds;
             _dragEdge = Settings.Locked ? 0 : EdgeAt(p);

@@ -45,6 +45,11 @@ namespace MapleHuntMultiView.Tests
             Assert.Equal(440, viewer.ClientSize.Height - MainForm.ToolbarHeight);
             Assert.Equal(880, viewer.ClientSize.Width);
             Assert.Equal(new Point(80, 91), viewer.Location);
+            viewer.Zoom(120, pointer);
+            viewer.ZoomStep(0.016);
+            Assert.True(viewer.Zooming);
+            viewer.PointerDown(MouseButtons.Left, new Point(viewer.ToolbarRect.Left + viewer.ToolbarRect.Width / 2, viewer.ToolbarRect.Top + viewer.ToolbarRect.Height / 2));
+            Assert.False(viewer.Zooming);
             viewer.Dispose();
         }
 
