@@ -75,14 +75,14 @@ namespace MapleHuntMultiView
             AppTheme.StyleButton(cancel, false);
             var full = new Button { Text = "전체 영역", Width = 92 };
             AppTheme.StyleButton(full, false);
-            // Resets to the whole source. The values are within each control's range because the
-            // maxima were set from the same size.
+            // Resets to the whole source. The width and height maxima are the source's size, or 1
+            // for a source with no size, so the values stay within each control's range.
             full.Click += delegate 
             {
                 _x.Value = 0;
                 _y.Value = 0;
-                _w.Value = sourceSize.Width;
-                _h.Value = sourceSize.Height;
+                _w.Value = _w.Maximum;
+                _h.Value = _h.Maximum;
             };
             apply.Click += delegate { ApplyAndClose(); };
             actions.Controls.Add(apply);

@@ -129,8 +129,8 @@ namespace MapleHuntMultiView
 
     /// <summary>
     /// File-backed preset store: atomic write (temp file + replace), a single
-    /// top-level JSON array (list/save/update/delete), and loads that NEVER
-    /// throw (any failure returns empty).
+    /// top-level JSON array (list/save/update/delete), and loads for listing that
+    /// never throw (any failure returns empty).
     /// </summary>
     internal sealed class PresetStore
     {
@@ -147,10 +147,10 @@ namespace MapleHuntMultiView
         public string PathName { get { return _path; } }
 
         /// <summary>
-        /// Any read or parse failure yields an empty list. A corrupt file therefore looks empty,
-        /// and the next Upsert or Delete writes a file holding only that change.
+        /// Any read or parse failure yields an empty list, unless throwOnError is set: Upsert and
+        /// Delete set it, so a file they cannot read is never overwritten by that change alone.
         /// </summary>
-        public List<Preset> LoadAll()
+        public List<Preset> LoadAll(bool throwOnError = false)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace MapleHuntMultiView
                 List<Preset> items = _json.Deserialize<List<Preset>>(text);
                 return items ?? new List<Preset>();
             }
-            catch { return new List<Preset>(); }
+            catch (Exception) when (!throwOnError) { return new List<Preset>(); }
         }
 
         public void SaveAll(List<Preset> presets)
@@ -184,7 +184,7 @@ namespace MapleHuntMultiView
         // update-or-insert by name (case-insensitive)
         public void Upsert(Preset preset)
         {
-            List<Preset> all = LoadAll();
+            List<Preset> all = LoadAll(true);
             // Names compare case-insensitively; a null name equals only another null name.
             int idx = all.FindIndex(x => string.Equals(x.Name, preset.Name, StringComparison.OrdinalIgnoreCase));
             if (idx >= 0) all[idx] = preset; else all.Add(preset);
@@ -193,7 +193,7 @@ namespace MapleHuntMultiView
 
         public void Delete(string name)
         {
-            List<Preset> all = LoadAll();
+            List<Preset> all = LoadAll(true);
             all.RemoveAll(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
             SaveAll(all);
         }

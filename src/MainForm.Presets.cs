@@ -21,7 +21,7 @@ namespace MapleHuntMultiView
             items.Add(Item("저장…", false, delegate
             {
                 string name = TextPrompt.Show(this, "프리셋 저장", "프리셋 이름", string.Empty);
-                if (!string.IsNullOrWhiteSpace(name)) Store.Upsert(CapturePreset(name.Trim()));
+                if (!string.IsNullOrWhiteSpace(name)) ChangePresets(delegate { Store.Upsert(CapturePreset(name.Trim())); });
             }));
             List<Preset> presets = Store.LoadAll();
             if (presets.Count > 0) items.Add("-");
@@ -35,9 +35,19 @@ namespace MapleHuntMultiView
             {
                 using (var form = new PresetDeleteForm(Store.LoadAll()))
                 {
-                    if (form.ShowDialog(this) == DialogResult.OK) Store.Delete(form.SelectedName);
+                    if (form.ShowDialog(this) == DialogResult.OK) ChangePresets(delegate { Store.Delete(form.SelectedName); });
                 }
             }, presets.Count > 0));
+        }
+
+        /// <summary>
+        /// Saves or deletes a preset; a preset file that can't be read or written is named in a
+        /// message and left as it is.
+        /// </summary>
+        private void ChangePresets(Action change)
+        {
+            try { change(); }
+            catch (Exception e) { MessageBox.Show(this, "프리셋 파일을 읽거나 쓸 수 없습니다.\n" + Store.PathName + "\n" + e.Message, "프리셋", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
         internal Preset CapturePreset(string name)

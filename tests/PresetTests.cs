@@ -45,7 +45,7 @@ namespace MapleHuntMultiView.Tests
         }
 
         [Fact]
-        public void StoreReplacesByNameInAnyCaseDeletesAndReadsACorruptFileAsEmpty()
+        public void StoreReplacesByNameInAnyCaseDeletesAndReadsACorruptFileAsEmptyWithoutOverwritingIt()
         {
             TestWindows.Viewer().Dispose();
             var store = new PresetStore();
@@ -57,8 +57,8 @@ namespace MapleHuntMultiView.Tests
             Assert.Equal("ALPHA", store.LoadAll().Single().Name);
             File.WriteAllText(store.PathName, "[{ not json");
             Assert.Empty(store.LoadAll());
-            store.Upsert(new Preset { Name = "Gamma" });
-            Assert.Equal("Gamma", store.LoadAll().Single().Name);
+            Assert.ThrowsAny<Exception>(() => store.Upsert(new Preset { Name = "Gamma" }));
+            Assert.Equal("[{ not json", File.ReadAllText(store.PathName));
         }
 
         [Fact]

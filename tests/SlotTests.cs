@@ -68,6 +68,12 @@ namespace MapleHuntMultiView.Tests
             viewer.Settings.AspectMode = 2;
             viewer.RefreshLayout();
             Assert.Equal(new Rectangle(10, 20, 200, 100), viewer.Sources[2]);
+            // the crop dialog's whole-area button on a window with no client area (e.g. minimized)
+            using (var crop = new CropForm(Rectangle.Empty, Size.Empty))
+            {
+                crop.Show();
+                crop.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "전체 영역").PerformClick();
+            }
             viewer.Disconnect(2);
             Assert.Equal(IntPtr.Zero, viewer.Slots[2].Thumbnail);
             Assert.Null(viewer.Slots[2].Match);
