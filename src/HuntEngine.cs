@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-
-using System.Linq;
-using Microsoft.Win32;
 
 namespace MapleHuntMultiView {
     internal static class HuntEngine {
@@ -368,12 +363,12 @@ namespace MapleHuntMultiView {
 
         private static List<PixelComponent> FindComponents(Bitmap bitmap, bool rune, float scale) {
             float size = rune ? RuneSize(scale) : MarkerSize(scale);
-            int minSide = 2;
+            int minPixels = 2;
             int maxPixels = Math.Max(24, (int)Math.Round(12f * size * size));
             // The largest allowed side grows as ReferenceMarkerSize times the expected object
             // size; for example size 4.5 allows sides up to round(20.25) = 20 pixels.
             int maxSide = Math.Max(8, (int)Math.Round(ReferenceMarkerSize * size));
-            int minInteriorSide = 1;
+            int minSide = 1;
             int width = bitmap.Width;
             int height = bitmap.Height;
             int total = width * height;
@@ -423,11 +418,11 @@ namespace MapleHuntMultiView {
             List<PixelComponent> components = new List<PixelComponent>();
             for (int start = 0; start < mask.Length; start++) {
                 if (mask[start] != 1) continue;
-                int stackSize = 0; int stackCount = 1; stack[0] = start; mask[start] = 2;
+                int processed = 0; int stackCount = 1; stack[0] = start; mask[start] = 2;
                 int left = width, top = height, right = 0, bottom = 0;
                 long sumX = 0, sumY = 0, sumR = 0, sumG = 0, sumB = 0;
-                while (stackSize < stackCount) {
-                    int current = stack[stackSize++];
+                while (processed < stackCount) {
+                    int current = stack[processed++];
                     int x = current % width; int y = current / width;
                     int offset = y * stride + x * 4;
                     sumB += pixels[offset]; sumG += pixels[offset + 1]; sumR += pixels[offset + 2];
@@ -445,12 +440,12 @@ namespace MapleHuntMultiView {
                         }
                     }
                 }
-                int width2 = right - left + 1;
-                int height2 = bottom - top + 1;
-                if (stackCount < minSide) continue;
+                int componentWidth = right - left + 1;
+                int componentHeight = bottom - top + 1;
+                if (stackCount < minPixels) continue;
                 if (stackCount > maxPixels) continue;
-                if (width2 > maxSide || height2 > maxSide) continue;
-                if (width2 < minInteriorSide || height2 < minInteriorSide) continue;
+                if (componentWidth > maxSide || componentHeight > maxSide) continue;
+                if (componentWidth < minSide || componentHeight < minSide) continue;
                 // Components that touch the frame border are dropped because they may be cut off.
                 if (left == 0 || top == 0 || right == width - 1 || bottom == height - 1) continue;
                 PixelComponent component = new PixelComponent();
