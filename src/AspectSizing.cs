@@ -24,13 +24,13 @@ namespace MapleHuntMultiView
 
         internal static Size FromHeight(double height, double ratio, double offset, Size minimum, Size maximum)
         {
-            double minHeight = Math.Max(1, Math.Max((double)minimum.Height, (minimum.Width - offset) / ratio));
-            double maxHeight = Math.Max(1, Math.Min((double)Math.Max(1, maximum.Height), (Math.Max(1, maximum.Width) - offset) / ratio));
+            double minHeight = Math.Max(1, Math.Max(minimum.Height, (minimum.Width - offset) / ratio));
+            double maxHeight = Math.Max(1, Math.Min(Math.Max(1, maximum.Height), (Math.Max(1, maximum.Width) - offset) / ratio));
             // The 1e-6 tolerance keeps floating error from dropping a valid bound by one pixel. If
             // the bounds cross, lower yields to upper, so maximum wins.
             int upper = Math.Max(1, (int)Math.Floor(maxHeight + 1e-6));
             int lower = Math.Min(upper, Math.Max(1, (int)Math.Ceiling(minHeight - 1e-6)));
-            int h = (int)Math.Round(Math.Max((double)lower, Math.Min((double)upper, height)));
+            int h = (int)Math.Round(Math.Max(lower, Math.Min(upper, height)));
             return new Size(Math.Max(1, (int)Math.Round(ratio * h + offset)), h);
         }
 

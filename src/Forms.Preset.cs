@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace MapleHuntMultiView

@@ -30,8 +30,7 @@ namespace MapleHuntMultiView
                 NativeMethods.GetClassName(hWnd, cls, cls.Capacity);
                 uint pid;
                 NativeMethods.GetWindowThreadProcessId(hWnd, out pid);
-                string pname = string.Empty;
-                result.Add(new WindowInfo { Handle = hWnd, Title = t, ClassName = cls.ToString(), ProcessName = pname, ProcessId = (int)pid });
+                result.Add(new WindowInfo { Handle = hWnd, Title = t, ClassName = cls.ToString(), ProcessName = string.Empty, ProcessId = (int)pid });
                 return true;
             }, IntPtr.Zero);
             // A stable order, so pickers show identical windows in the same sequence each time.
