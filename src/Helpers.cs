@@ -244,8 +244,8 @@ namespace MapleHuntMultiView
                 if (mn <= 0) return 0f;
                 float brightness = Math.Min(1f, mn / 235f);
                 float excess = Math.Min(1f, (float)(mn - b) / mn);
-                float rbClose = 1f - Math.Min(1f, Math.Abs(r - g) / 90f);
-                return brightness * 0.40f + excess * 0.40f + rbClose * 0.20f;
+                float rgClose = 1f - Math.Min(1f, Math.Abs(r - g) / 90f);
+                return brightness * 0.40f + excess * 0.40f + rgClose * 0.20f;
             }
         }
 

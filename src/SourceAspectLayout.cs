@@ -12,7 +12,6 @@ namespace MapleHuntMultiView
         private const double DefaultAspect = 16.0 / 9.0;
 
         private readonly int _mode;
-        private readonly bool _sideEnabled;
         private readonly int _tabWidth;
         internal readonly double MainRatio;
         internal readonly double Ratio;
@@ -23,7 +22,6 @@ namespace MapleHuntMultiView
         internal SourceAspectLayout(int mode, Size[] sources, bool sideEnabled, bool sideFit, int toolbarHeight, double mainFraction, int collapsedTabWidth)
         {
             _mode = mode;
-            _sideEnabled = sideEnabled;
             // A collapsed side tab adds a fixed width regardless of height, which is why it
             // becomes an additive offset rather than part of the ratio.
             _tabWidth = sideEnabled ? 0 : Math.Max(0, collapsedTabWidth);
